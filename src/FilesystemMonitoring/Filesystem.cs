@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using SystemMonitoring.Common;
+using SystemMonitoring.Utils;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Microsoft.Win32;
+using System.IO;
+using SystemMonitoring.Utils.Native;
+
+namespace SystemMonitoring.FilesystemMonitoring
+{
+    /// <summary>
+    /// File system filter driver wrapper. It sets up its service entries and filter instance, then
+    /// pulls events through a communication port.
+    /// </summary>
+    class Filesystem : Driver
+    {
+        #region private types & members
+
+        enum PortCommands
+        {
+            Start,
+            Stop,
+            GetEvents,
+        }
+
+        public uint MaxIniFileSize;
+        public string IniFilesPath;
+
+        /// <summary>
+        /// Must match the key that SCM creates for _serviceName, because the filter parameters are
+        /// added beside that key.
+        /// </summary>
+        const string _regKetyPath = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\services\msigfsm\";
+        const int _serviceTag = 4;
+        const string _serviceGroup = "FSFilter Activity Monitor";
+        /// <summary>
+        /// The split yields "FltMgr" followed by an empty string, which ends the multi-string.
+        /// </summary>
+        const string _serviceDependOnService = "FltMgr\n";
+        const string _serviceInstanceName = "1";
+        /// <summary>
+        /// Altitude sets this minifilter's place in the filter manager stack.
+        /// </summary>
+        const string _serviceInstanceAltitude = "360000";
+        const int _serviceInstanceFlags = 0;
+        const uint _eventThreadTimeout = 200;	// minimum monitoring thread interval in ms
+
+        const string _portName = "\\msigfsm_port";
+
+        public List<string> IniFilesExts = new List<string>();
+
+        FilterPort _port;
+
+        #endregion
+
+
+        #region public methods
+
+        public Filesystem(MonitoringEventsQueue eventQueue)
+            : base(eventQueue)
+        {
+            _serviceName = "msigfsm";
+            _sysName = _serviceName + ".sys";
+            _serviceType = SERVICE_TYPE.SERVICE_FILE_SYSTEM_DRIVER;
+
+            // Default 64 KB cap handed to the driver as MaxIniFileSize.
+            MaxIniFileSize = 0x10000;
+            IniFilesPath = Path.GetTempPath() + "msigfsm_ini_files";
+            IniFilesExts.Add("ini");
+            IniFilesExts.Add("url");
+            IniFilesExts.Add("inf");
+        }
+
+        ~Filesystem()
+        {
+            Dispose();
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+        }
+
+        #endregion
+     
+
+        #region protected methods
+
+        /// <summary>
+        /// Polls the port about every _eventThreadTimeout ms. Each pass drains every batch while
+        /// the driver reports MORE_DATA, then ends after a final drain once a stop is requested.
+        /// </summary>
+        protected override void MonitoringProc()
+        {
+            int waitTimeout = 0;
+            long timeBegin, timeEnd;
+            uint bytesReturned = 0;
+
+            bool stopRequested = false;
+            HRESULT hr;
+
+            int bufferSize = 0x10000;
+            IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
+
+            try
+            {
+                // Builds the device-to-drive table before any event path is converted.
+                FilesystemEvent.UpdateDevices();
+
+                while (!stopRequested)
+                {
+                    if (StopRequestedWaitHandler.WaitOne(waitTimeout))
+                    {
+                        stopRequested = true;
+                    }
+
+                    timeBegin = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+
+                    do
+                    {
+                        hr = _port.SendMessage((int)PortCommands.GetEvents, buffer, (uint)bufferSize, ref bytesReturned);
+
+                        // MORE_DATA with nothing returned means even one event does not fit, so
+                        // the buffer doubles and the request repeats. The buffer is never made
+                        // smaller.
+                        if (hr == HRESULT.MORE_DATA && bytesReturned == 0)
+                        {
+                            // buffer too small - increase buffer size and try again
+                            bufferSize *= 2;
+                            Marshal.FreeHGlobal(buffer);
+                            buffer = Marshal.AllocHGlobal(bufferSize);
+                            continue;
+                        }
+
+                        uint offset = 0;
+                        // GetFromData is expected to move offset forward; the loop does not end if
+                        // it doesn't.
+                        while (offset < bytesReturned)
+                        {
+                            FilesystemEvent ev = new FilesystemEvent();
+
+                            if (ev.GetFromData(buffer, ref offset))
+                            {
+                                if (_eventQueue != null)
+                                {
+                                    _eventQueue.AddEvent(ev);
+                                }
+                                else
+                                {
+                                    PACE.Common.Logging.Logger.Log(PACE.Common.Logging.LogLevel.WARNING, "Skip event: " + ev.ToString());
+                                }
+                            }
+                        }
+
+                        timeEnd = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+                        // Subtracts the time spent reading, so a 150 ms read leaves a 50 ms wait.
+                        // The result never goes below zero.
+                        waitTimeout = (int)Math.Max(_eventThreadTimeout - (timeEnd - timeBegin), 0);
+                    }
+                    while (hr == HRESULT.MORE_DATA);
+                }
+
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
+
+        /// <summary>
+        /// Service parameters are written only after base.Install has created the service key.
+        /// </summary>
+        protected override void Install()
+        {
+            // Creates service using SCM - loaded on Driver with "_serviceName"
+            base.Install();
+
+            try
+            {
+                Registry.SetValue(_regKetyPath, "Tag", _serviceTag, RegistryValueKind.DWord);
+                Registry.SetValue(_regKetyPath, "Group", _serviceGroup, RegistryValueKind.String);
+                Registry.SetValue(_regKetyPath, "DependOnService", _serviceDependOnService.Split('\n'), RegistryValueKind.MultiString);
+
+                Registry.SetValue(_regKetyPath + "\\Instances\\", "DefaultInstance", _serviceInstanceName, RegistryValueKind.String);
+                Registry.SetValue(_regKetyPath + "\\Instances\\" + _serviceInstanceName, "Altitude", _serviceInstanceAltitude, RegistryValueKind.String);
+                Registry.SetValue(_regKetyPath + "\\Instances\\" + _serviceInstanceName, "Flags", _serviceInstanceFlags, RegistryValueKind.DWord);
+                // Driver Parameters
+                StringBuilder sb = new StringBuilder(250);
+                // The first two characters are taken as the drive, such as C:, and the driver gets
+                // the NT device form of the path.
+                string drive = IniFilesPath.Substring(0, 2); // Devise Letter 
+                //Get the logical volume assigned to the device
+                NativeMethods.QueryDosDevice(drive, sb, 250);
+                // Change name for devise
+                string Path = sb.ToString() + IniFilesPath.Substring(2);
+                // Extensions
+                string exts = String.Join(";", IniFilesExts.ToArray());
+
+                // Starts each install with an empty folder for captured ini files.
+                if (Directory.Exists(IniFilesPath)) { Directory.Delete(IniFilesPath, true); }
+                Directory.CreateDirectory(IniFilesPath);
+                // Write drivers parameters
+                Registry.SetValue(_regKetyPath, "MaxIniFileSize", MaxIniFileSize, RegistryValueKind.DWord);
+                Registry.SetValue(_regKetyPath, "IniFilesDir", Path, RegistryValueKind.String);
+                Registry.SetValue(_regKetyPath, "IniFilesExt", exts, RegistryValueKind.String);
+            }
+            catch (Exception ex)
+            {
+                throw new SystemMonitoringException(this.GetType().Name + ": Installing driver failed (setting registry values)", ex);
+            }
+        }
+
+        protected override void Load()
+        {
+            base.Load();
+            
+            try
+            {
+                // The port can only open after Load has started the driver that creates it.
+                _port = new FilterPort(_portName);
+            }
+            catch (Exception ex)
+            {
+                throw new SystemMonitoringException(this.GetType().Name + ": Opening port failed", ex);
+            }
+        }
+
+        /// <summary>
+        /// The port closes before the service stops.
+        /// </summary>
+        protected override void Unload()
+        {
+            try
+            {
+                if (_port != null)
+                {
+                    _port.Dispose();
+                    _port = null;
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new SystemMonitoringException(this.GetType().Name + ": Closing device failed", ex);
+            }
+
+            base.Unload();
+        }
+
+        protected override void StartMonitoring()
+        {
+            if (_startedMonitoring)
+            {
+                throw new SystemMonitoringException("Already started");
+            }
+
+            uint unused = 0;
+            _port.SendMessage((int)PortCommands.Start, IntPtr.Zero, 0, ref unused);
+
+            base.StartMonitoring();
+        }
+
+        protected override void StopMonitoring()
+        {
+            if (!_startedMonitoring)
+            {
+                throw new SystemMonitoringException("Not started");
+            }
+
+            uint unused = 0;
+            _port.SendMessage((int)PortCommands.Stop, IntPtr.Zero, 0, ref unused);
+
+            base.StopMonitoring();
+        }
+
+        #endregion
+
+    }
+}
