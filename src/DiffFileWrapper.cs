@@ -1355,7 +1355,7 @@ namespace SystemMonitoring
             }
             catch (UnauthorizedAccessException ex)
             {
-                Logger.Log(LogLevel.WARN, ex.Message);
+                Logger.Log(LogLevel.WARNING, ex.Message);
             }
             catch (Exception ex)
             {

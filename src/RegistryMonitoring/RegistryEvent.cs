@@ -155,9 +155,56 @@ namespace SystemMonitoring.RegistryMonitoring
             _mapping[8].fromType = FromType.ADD_NOTHING;
         }
 
+        /// <summary>
+        /// Reads the record at offset (see RawEvent) and moves offset on by its length. Returns
+        /// false, so the event is skipped, when the key name matches no known prefix.
+        /// </summary>
+        public unsafe bool GetFromData(IntPtr buffer, ref uint offset)
+        {
+            RawEvent* raw = (RawEvent*)((byte*)buffer + offset);
+            offset += raw->length;
+
+            type = raw->type;
+
+            byte* data = &raw->data;
+            keyName = ReadString(ref data, raw->keyNameLength);
+            valueName = ReadString(ref data, raw->valueNameLength);
+            newKeyName = ReadString(ref data, raw->newKeyNameLength);
+            if (raw->valueDataLength != 0)
+            {
+                valueData = ConvertValueData(raw->valueDataType, data, raw->valueDataLength);
+                data += raw->valueDataLength;
+            }
+            if (raw->originDataLength != 0)
+            {
+                originData = ConvertValueData(raw->originDataType, data, raw->originDataLength);
+                data += raw->originDataLength;
+            }
+            NewSecurity = ReadSecurity(ref data, raw->newSecDescrLength);
+            OldSecurity = ReadSecurity(ref data, raw->oldSecDescrLength);
+
+            return FixKeyName(ref keyName);
+        }
+
         #endregion
 
         #region private methods
+
+        /// <summary>
+        /// A self-relative security descriptor; null for length 0.
+        /// </summary>
+        unsafe RegistrySecurity ReadSecurity(ref byte* data, uint length)
+        {
+            byte[] descriptor = ReadBytes(ref data, length);
+            if (descriptor == null)
+            {
+                return null;
+            }
+
+            RegistrySecurity security = new RegistrySecurity();
+            security.SetSecurityDescriptorBinaryForm(descriptor);
+            return security;
+        }
 
         /// <summary>
         /// Rewrites a native \REGISTRY path into the matching root-key form. Returns true for a
@@ -296,8 +343,9 @@ namespace SystemMonitoring.RegistryMonitoring
                     {
                         // wLen counts UTF-16 units, so 10 bytes give 5 units.
                         int wLen = (int)(ValSize / 2);
-                        string s1 = ReplBrackets(Marshal.PtrToStringUni((IntPtr)Val));
-                        int i1 = s1.Length;
+                        string raw1 = Marshal.PtrToStringUni((IntPtr)Val);
+                        string s1 = ReplBrackets(raw1);
+                        int i1 = raw1.Length;
   
                         // Walks the remaining strings. A single NUL between strings becomes [~],
                         // and the walk stops at the closing double NUL or the last unit.
@@ -319,11 +367,11 @@ namespace SystemMonitoring.RegistryMonitoring
                             else
                             {
                                 IntPtr p = new IntPtr(Val + i1 * 2);
-                                string s2 = ReplBrackets(Marshal.PtrToStringUni(p));
-                                s1 += s2;
-                                // The index moves by the escaped length of s2, which is longer
-                                // than the raw text whenever s2 holds brackets.
-                                i1 += s2.Length;
+                                string raw2 = Marshal.PtrToStringUni(p);
+                                s1 += ReplBrackets(raw2);
+                                // The index moves by the raw length of the string, not by its
+                                // escaped length.
+                                i1 += raw2.Length;
                             }
                         }
 
