@@ -50,12 +50,13 @@ namespace BusinessLayer.DiffModel
         public string OriginalFilesDir { get; set; }
 
         /// <summary>
-        /// Adds a drive named letter + ":".
+        /// Adds a drive named letter + ":"; a drive that is no letter, such as the root "/" that
+        /// FilesystemEvent.FixPath gives under Mono, keeps its character as its name.
         /// </summary>
         public void CreateDrive(char letter)
         {
             TDirectory drive = new TDirectory();
-            drive.Name = letter + ":";
+            drive.Name = char.IsLetter(letter) ? letter + ":" : letter.ToString();
             drive.ID = drive.Name.ToLower();
             Drives.Add(drive);
         }
