@@ -63,7 +63,7 @@ namespace SystemMonitoring
             }
             catch
             {
-                Dispose();
+                StopDriversAndQueue();
                 throw;
             }
             _started = true;
@@ -103,14 +103,22 @@ namespace SystemMonitoring
 
         public void Dispose()
         {
+            StopDriversAndQueue();
+            _eventQueue.Dispose();
+            _started = false;
+        }
+
+        /// <summary>
+        /// Each driver undoes only the steps it has done.
+        /// </summary>
+        private void StopDriversAndQueue()
+        {
             foreach (IDriver driver in _drivers)
             {
                 driver.Dispose();
             }
             _eventQueue.StopThread();
             _eventQueue.WaitForStop();
-            _eventQueue.Dispose();
-            _started = false;
         }
 
         private void TriggerErrorEvent(object sender, Exception ex)

@@ -118,6 +118,7 @@ namespace SystemMonitoring.Tests
 
             Assert.Null(DiffFileRun.Find(doc, "TFile", "x.txt"));
             Assert.Null(DiffFileRun.Find(doc, "TDirectory", "excluded"));
+            Assert.Empty(doc.Descendants("PermissionObjectFile"));
             Assert.Equal("New", (string)DiffFileRun.Find(doc, "TFile", "in.txt").Element("State"));
         }
 
