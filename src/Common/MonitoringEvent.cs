@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 
 namespace SystemMonitoring.Common
 {
@@ -22,18 +23,20 @@ namespace SystemMonitoring.Common
         }
 
         /// <summary>
-        /// Reads length bytes and moves data past them; null for length 0.
+        /// Reads a self-relative security descriptor into security and moves data past it; null
+        /// for length 0.
         /// </summary>
-        protected static unsafe byte[] ReadBytes(ref byte* data, uint length)
+        protected static unsafe T ReadSecurity<T>(ref byte* data, uint length, T security) where T : ObjectSecurity
         {
             if (length == 0)
             {
                 return null;
             }
-            byte[] bytes = new byte[length];
-            Marshal.Copy((IntPtr)data, bytes, 0, (int)length);
+            byte[] descriptor = new byte[length];
+            Marshal.Copy((IntPtr)data, descriptor, 0, (int)length);
             data += length;
-            return bytes;
+            security.SetSecurityDescriptorBinaryForm(descriptor);
+            return security;
         }
 
         #endregion

@@ -27,8 +27,8 @@ namespace SystemMonitoring.FilesystemMonitoring
             filename = ReadString(ref data, raw->fileNameLength);
             newfilename = ReadString(ref data, raw->newFileNameLength);
             copyfilename = ReadString(ref data, raw->copyFileNameLength);
-            NewSecurity = ReadSecurity(ref data, raw->newSecDescrLength);
-            OldSecurity = ReadSecurity(ref data, raw->oldSecDescrLength);
+            NewSecurity = ReadSecurity(ref data, raw->newSecDescrLength, NewSecurityObject());
+            OldSecurity = ReadSecurity(ref data, raw->oldSecDescrLength, NewSecurityObject());
 
             return FixPath(ref filename) && FixPath(ref newfilename) && FixPath(ref copyfilename);
         }
@@ -38,19 +38,11 @@ namespace SystemMonitoring.FilesystemMonitoring
         #region private methods
 
         /// <summary>
-        /// A self-relative security descriptor; null for length 0.
+        /// An empty security object of the object's kind, directory or file.
         /// </summary>
-        unsafe FileSystemSecurity ReadSecurity(ref byte* data, uint length)
+        FileSystemSecurity NewSecurityObject()
         {
-            byte[] descriptor = ReadBytes(ref data, length);
-            if (descriptor == null)
-            {
-                return null;
-            }
-
-            FileSystemSecurity security = isDirectory ? (FileSystemSecurity)new DirectorySecurity() : new FileSecurity();
-            security.SetSecurityDescriptorBinaryForm(descriptor);
-            return security;
+            return isDirectory ? (FileSystemSecurity)new DirectorySecurity() : new FileSecurity();
         }
 
         /// <summary>

@@ -180,8 +180,8 @@ namespace SystemMonitoring.RegistryMonitoring
                 originData = ConvertValueData(raw->originDataType, data, raw->originDataLength);
                 data += raw->originDataLength;
             }
-            NewSecurity = ReadSecurity(ref data, raw->newSecDescrLength);
-            OldSecurity = ReadSecurity(ref data, raw->oldSecDescrLength);
+            NewSecurity = ReadSecurity(ref data, raw->newSecDescrLength, new RegistrySecurity());
+            OldSecurity = ReadSecurity(ref data, raw->oldSecDescrLength, new RegistrySecurity());
 
             return FixKeyName(ref keyName);
         }
@@ -189,22 +189,6 @@ namespace SystemMonitoring.RegistryMonitoring
         #endregion
 
         #region private methods
-
-        /// <summary>
-        /// A self-relative security descriptor; null for length 0.
-        /// </summary>
-        unsafe RegistrySecurity ReadSecurity(ref byte* data, uint length)
-        {
-            byte[] descriptor = ReadBytes(ref data, length);
-            if (descriptor == null)
-            {
-                return null;
-            }
-
-            RegistrySecurity security = new RegistrySecurity();
-            security.SetSecurityDescriptorBinaryForm(descriptor);
-            return security;
-        }
 
         /// <summary>
         /// Rewrites a native \REGISTRY path into the matching root-key form. Returns true for a
