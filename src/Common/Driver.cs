@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using SystemMonitoring.Utils;
 using SystemMonitoring.Common;
@@ -26,6 +27,8 @@ namespace SystemMonitoring.Common
         protected bool _startedMonitoring;
         protected bool _loaded;
         protected bool _installed;
+
+        protected const uint _eventThreadTimeout = 200;	// minimum monitoring thread interval in ms
 
         #endregion
 
@@ -294,6 +297,85 @@ namespace SystemMonitoring.Common
             catch (Exception ex)
             {
                 throw new SystemMonitoringException("Unloading driver failed", ex);
+            }
+        }
+
+        /// <summary>
+        /// Polls the port about every _eventThreadTimeout ms. Each pass drains every batch while
+        /// the driver reports MORE_DATA, then ends after a final drain once a stop is requested.
+        /// Each record is read into an event from newEvent and handed to the queue.
+        /// </summary>
+        protected void PollPort(FilterPort port, int getEventsCommand, Func<MonitoringEvent> newEvent)
+        {
+            int waitTimeout = 0;
+            long timeBegin, timeEnd;
+            uint bytesReturned = 0;
+
+            bool stopRequested = false;
+            HRESULT hr;
+
+            int bufferSize = 0x10000;
+            IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
+
+            try
+            {
+                while (!stopRequested)
+                {
+                    if (StopRequestedWaitHandler.WaitOne(waitTimeout))
+                    {
+                        stopRequested = true;
+                    }
+
+                    timeBegin = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+
+                    do
+                    {
+                        hr = port.SendMessage(getEventsCommand, buffer, (uint)bufferSize, ref bytesReturned);
+
+                        // MORE_DATA with nothing returned means even one event does not fit, so
+                        // the buffer doubles and the request repeats. The buffer is never made
+                        // smaller.
+                        if (hr == HRESULT.MORE_DATA && bytesReturned == 0)
+                        {
+                            // buffer too small - increase buffer size and try again
+                            bufferSize *= 2;
+                            Marshal.FreeHGlobal(buffer);
+                            buffer = Marshal.AllocHGlobal(bufferSize);
+                            continue;
+                        }
+
+                        uint offset = 0;
+                        // GetFromData is expected to move offset forward; the loop does not end if
+                        // it doesn't.
+                        while (offset < bytesReturned)
+                        {
+                            MonitoringEvent ev = newEvent();
+
+                            if (ev.GetFromData(buffer, ref offset))
+                            {
+                                if (_eventQueue != null)
+                                {
+                                    _eventQueue.AddEvent(ev);
+                                }
+                                else
+                                {
+                                    PACE.Common.Logging.Logger.Log(PACE.Common.Logging.LogLevel.WARNING, "Skip event: " + ev.ToString());
+                                }
+                            }
+                        }
+
+                        timeEnd = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+                        // Subtracts the time spent reading, so a 150 ms read leaves a 50 ms wait.
+                        // The result never goes below zero.
+                        waitTimeout = (int)Math.Max(_eventThreadTimeout - (timeEnd - timeBegin), 0);
+                    }
+                    while (hr == HRESULT.MORE_DATA);
+                }
+
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
             }
         }
 

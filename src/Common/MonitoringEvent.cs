@@ -9,6 +9,15 @@ namespace SystemMonitoring.Common
     /// </summary>
     abstract class MonitoringEvent
     {
+        #region public methods
+
+        /// <summary>
+        /// Reads the driver record at offset and moves offset on by its length; false skips it.
+        /// </summary>
+        public abstract bool GetFromData(IntPtr buffer, ref uint offset);
+
+        #endregion
+
         #region protected methods
 
         /// <summary>

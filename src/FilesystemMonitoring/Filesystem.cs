@@ -47,7 +47,6 @@ namespace SystemMonitoring.FilesystemMonitoring
         /// </summary>
         const string _serviceInstanceAltitude = "360000";
         const int _serviceInstanceFlags = 0;
-        const uint _eventThreadTimeout = 200;	// minimum monitoring thread interval in ms
 
         const string _portName = "\\msigfsm_port";
 
@@ -90,85 +89,12 @@ namespace SystemMonitoring.FilesystemMonitoring
 
         #region protected methods
 
-        /// <summary>
-        /// Polls the port about every _eventThreadTimeout ms. Each pass drains every batch while
-        /// the driver reports MORE_DATA, then ends after a final drain once a stop is requested.
-        /// </summary>
         protected override void MonitoringProc()
         {
-            int waitTimeout = 0;
-            long timeBegin, timeEnd;
-            uint bytesReturned = 0;
+            // Builds the device-to-drive table before any event path is converted.
+            FilesystemEvent.UpdateDevices();
 
-            bool stopRequested = false;
-            HRESULT hr;
-
-            int bufferSize = 0x10000;
-            IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
-
-            try
-            {
-                // Builds the device-to-drive table before any event path is converted.
-                FilesystemEvent.UpdateDevices();
-
-                while (!stopRequested)
-                {
-                    if (StopRequestedWaitHandler.WaitOne(waitTimeout))
-                    {
-                        stopRequested = true;
-                    }
-
-                    timeBegin = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-
-                    do
-                    {
-                        hr = _port.SendMessage((int)PortCommands.GetEvents, buffer, (uint)bufferSize, ref bytesReturned);
-
-                        // MORE_DATA with nothing returned means even one event does not fit, so
-                        // the buffer doubles and the request repeats. The buffer is never made
-                        // smaller.
-                        if (hr == HRESULT.MORE_DATA && bytesReturned == 0)
-                        {
-                            // buffer too small - increase buffer size and try again
-                            bufferSize *= 2;
-                            Marshal.FreeHGlobal(buffer);
-                            buffer = Marshal.AllocHGlobal(bufferSize);
-                            continue;
-                        }
-
-                        uint offset = 0;
-                        // GetFromData is expected to move offset forward; the loop does not end if
-                        // it doesn't.
-                        while (offset < bytesReturned)
-                        {
-                            FilesystemEvent ev = new FilesystemEvent();
-
-                            if (ev.GetFromData(buffer, ref offset))
-                            {
-                                if (_eventQueue != null)
-                                {
-                                    _eventQueue.AddEvent(ev);
-                                }
-                                else
-                                {
-                                    PACE.Common.Logging.Logger.Log(PACE.Common.Logging.LogLevel.WARNING, "Skip event: " + ev.ToString());
-                                }
-                            }
-                        }
-
-                        timeEnd = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-                        // Subtracts the time spent reading, so a 150 ms read leaves a 50 ms wait.
-                        // The result never goes below zero.
-                        waitTimeout = (int)Math.Max(_eventThreadTimeout - (timeEnd - timeBegin), 0);
-                    }
-                    while (hr == HRESULT.MORE_DATA);
-                }
-
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            PollPort(_port, (int)PortCommands.GetEvents, () => new FilesystemEvent());
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace SystemMonitoring.FilesystemMonitoring
         /// Reads the record at offset (see RawEvent) and moves offset on by its length. Returns
         /// false, so the event is skipped, when a path names no known device.
         /// </summary>
-        public unsafe bool GetFromData(IntPtr buffer, ref uint offset)
+        public override unsafe bool GetFromData(IntPtr buffer, ref uint offset)
         {
             RawEvent* raw = (RawEvent*)((byte*)buffer + offset);
             offset += raw->length;

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using SystemMonitoring.Common;
 using SystemMonitoring.Utils;
 using SystemMonitoring.Utils.Native;
@@ -20,8 +19,6 @@ namespace SystemMonitoring.RegistryMonitoring
             Stop,
             GetEvents,
         }
-
-        const uint _eventThreadTimeout = 200;	// minimum monitoring thread interval in ms
 
         const string _portName = "\\msigrsm_port";
 
@@ -50,77 +47,12 @@ namespace SystemMonitoring.RegistryMonitoring
 
         #region protected methods
 
-        /// <summary>
-        /// Polls the port about every _eventThreadTimeout ms, draining every batch while the
-        /// driver reports MORE_DATA, and ends after a final drain once a stop is requested.
-        /// </summary>
         protected override void MonitoringProc()
         {
-            int waitTimeout = 0;
-            long timeBegin, timeEnd;
-            uint bytesReturned = 0;
+            // Builds the key prefix table before any event name is converted.
+            RegistryEvent.PrepareFixKeyName();
 
-            bool stopRequested = false;
-            HRESULT hr;
-
-            int bufferSize = 0x10000;
-            IntPtr buffer = Marshal.AllocHGlobal(bufferSize);
-
-            try
-            {
-                // Builds the key prefix table before any event name is converted.
-                RegistryEvent.PrepareFixKeyName();
-
-                while (!stopRequested)
-                {
-                    if (StopRequestedWaitHandler.WaitOne(waitTimeout))
-                    {
-                        stopRequested = true;
-                    }
-
-                    timeBegin = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-
-                    do
-                    {
-                        hr = _port.SendMessage((int)PortCommands.GetEvents, buffer, (uint)bufferSize, ref bytesReturned);
-
-                        // Not even one event fits: the buffer doubles and the request repeats.
-                        if (hr == HRESULT.MORE_DATA && bytesReturned == 0)
-                        {
-                            bufferSize *= 2;
-                            Marshal.FreeHGlobal(buffer);
-                            buffer = Marshal.AllocHGlobal(bufferSize);
-                            continue;
-                        }
-
-                        uint offset = 0;
-                        while (offset < bytesReturned)
-                        {
-                            RegistryEvent ev = new RegistryEvent();
-
-                            if (ev.GetFromData(buffer, ref offset))
-                            {
-                                if (_eventQueue != null)
-                                {
-                                    _eventQueue.AddEvent(ev);
-                                }
-                                else
-                                {
-                                    PACE.Common.Logging.Logger.Log(PACE.Common.Logging.LogLevel.WARNING, "Skip event: " + ev.ToString());
-                                }
-                            }
-                        }
-
-                        timeEnd = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-                        waitTimeout = (int)Math.Max(_eventThreadTimeout - (timeEnd - timeBegin), 0);
-                    }
-                    while (hr == HRESULT.MORE_DATA);
-                }
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            PollPort(_port, (int)PortCommands.GetEvents, () => new RegistryEvent());
         }
 
         protected override void Load()

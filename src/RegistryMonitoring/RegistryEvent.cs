@@ -159,7 +159,7 @@ namespace SystemMonitoring.RegistryMonitoring
         /// Reads the record at offset (see RawEvent) and moves offset on by its length. Returns
         /// false, so the event is skipped, when the key name matches no known prefix.
         /// </summary>
-        public unsafe bool GetFromData(IntPtr buffer, ref uint offset)
+        public override unsafe bool GetFromData(IntPtr buffer, ref uint offset)
         {
             RawEvent* raw = (RawEvent*)((byte*)buffer + offset);
             offset += raw->length;
