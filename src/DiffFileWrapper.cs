@@ -153,6 +153,7 @@ namespace SystemMonitoring
 
             this.permsListOld = new PermissionList();
             this.permsListNew = new PermissionList();
+            this.lastWrittenFile = null;
         }
 
         /// <summary>
@@ -405,7 +406,7 @@ namespace SystemMonitoring
                 case FilesystemEvent.EventType.WRITTEN:
                     // Consecutive writes to the same file update the entry stored last instead of
                     // merging again, which keeps a stream of small writes cheap. Only the directly
-                    // preceding written file is remembered.
+                    // preceding written file is remembered; any other file event and Clear forget it.
                     if (lastWrittenFile != null && lastWrittenFile.FullPath == ev.filename)
                     {
                         lastWrittenFile.Size = ev.Size;
@@ -486,6 +487,7 @@ namespace SystemMonitoring
             }
             else
             {
+                this.lastWrittenFile = null;
                 AddFile(GetPath(ev.filename), file);
             }
         }
@@ -593,7 +595,7 @@ namespace SystemMonitoring
                         dir.Files.RemoveAll(x => string.Compare(x.Name, file.Name, true) == 0);
 
                         // removes empty dirs
-                        while (dir != null && dir.Files.Count == 0 && dir.SubDirectories.Count == 0)
+                        while (dir != null && dir.State != State.New && dir.Files.Count == 0 && dir.SubDirectories.Count == 0)
                         {
                             string subDirName = dir.Name;
                             dir = dir.ParentDirectory;
@@ -672,8 +674,7 @@ namespace SystemMonitoring
             }
 
             // search for child dir
-            var existingDirs = dirs.Where(x => x.Name == dir.Name);
-            // Unlike files, an existing directory is merged by exact-case name here.
+            var existingDirs = dirs.Where(x => string.Compare(x.Name, dir.Name, true) == 0);
             if (existingDirs.Count() > 0)
             {
                 TDirectory existingDir = existingDirs.First();
@@ -687,7 +688,7 @@ namespace SystemMonitoring
                         dirs.RemoveAll(x => string.Compare(x.Name, dir.Name, true) == 0);
 
                         // removes empty dirs
-                        while (parentDir != null && parentDir.Files.Count == 0 && parentDir.SubDirectories.Count == 0)
+                        while (parentDir != null && parentDir.State != State.New && parentDir.Files.Count == 0 && parentDir.SubDirectories.Count == 0)
                         {
                             string subDirName = parentDir.Name;
                             parentDir = parentDir.ParentDirectory;
@@ -717,14 +718,6 @@ namespace SystemMonitoring
                 return existingDir;
             }
 
-            // if we need to fill dir (by files that were moved into it)
-            if (filesPath != null)
-            {
-                // Done before the directory is inserted, so the recursive AddDir and AddFile calls
-                // in FillDirectory create it (as Existing) through the missing-parent path first.
-                FillDirectory(filesPath, path + @"\" + dir.Name);
-            }
-
             // directory is fine, so create only it
             if (path == null)
             {
@@ -739,6 +732,14 @@ namespace SystemMonitoring
 
             parentDir.AddDirectory(dir);
             dir.ShortName = FileUtils.GetShortName(dir.FullPath);
+
+            // if we need to fill dir (by files that were moved into it)
+            if (filesPath != null)
+            {
+                // Done once the directory is inserted, so the recursive AddDir and AddFile calls
+                // in FillDirectory find it instead of creating it a second time.
+                FillDirectory(filesPath, path + @"\" + dir.Name);
+            }
             return dir;
         }
 
@@ -903,7 +904,7 @@ namespace SystemMonitoring
                         key.Values.RemoveAll(x => string.Compare(x.Name, valueName, true) == 0);
 
                         // removes empty dirs
-                        while (key != null && key.Values.Count == 0 && key.SubKeys.Count == 0)
+                        while (key != null && key.State != State.New && key.Values.Count == 0 && key.SubKeys.Count == 0)
                         {
                             string subKeyName = key.Name;
                             key = key.ParentKey;
@@ -980,7 +981,7 @@ namespace SystemMonitoring
                         keys.RemoveAll(x => string.Compare(x.Name, key.Name, true) == 0);
 
                         // removes empty dirs
-                        while (parentKey != null && parentKey.Values.Count == 0 && parentKey.SubKeys.Count == 0)
+                        while (parentKey != null && parentKey.State != State.New && parentKey.Values.Count == 0 && parentKey.SubKeys.Count == 0)
                         {
                             string subKeyName = parentKey.Name;
                             parentKey = parentKey.ParentKey;
@@ -1009,14 +1010,6 @@ namespace SystemMonitoring
                 return existingKey;
             }
 
-            // if we need to fill dir (by files that were moved into it)
-            if (valuesPath != null)
-            {
-                // Runs before the key is inserted, so the nested AddKey/AddValue calls create it
-                // through the missing-parent path first.
-                FillKey(valuesPath, path + @"\" + key.Name);
-            }
-
             // directory is fine, so create only it
             if (path == null)
             {
@@ -1025,6 +1018,14 @@ namespace SystemMonitoring
             else
             {
                 parentKey.AddKey(key);
+            }
+
+            // if we need to fill dir (by files that were moved into it)
+            if (valuesPath != null)
+            {
+                // Runs once the key is inserted, so the nested AddKey/AddValue calls find it
+                // instead of creating it a second time.
+                FillKey(valuesPath, path + @"\" + key.Name);
             }
             return key;
         }
@@ -1367,7 +1368,8 @@ namespace SystemMonitoring
         /// <summary>
         /// Registry counterpart of FillDirectory: adds the live subkeys and values at destination
         /// as New, then copies tracked, non-deleted entries from the source key. Read errors are
-        /// logged and the tracked copy still runs.
+        /// logged, a key missing from the live registry adds nothing, and the tracked copy still
+        /// runs.
         /// </summary>
         private void FillKey(string source, string destination)
         {
@@ -1375,7 +1377,7 @@ namespace SystemMonitoring
             RegistryKey regKey = bsKey.OpenSubKey(GetRelativeKeyPath(destination));
             try
             {
-                foreach (string subKeyName in regKey.GetSubKeyNames())
+                foreach (string subKeyName in regKey?.GetSubKeyNames() ?? new string[0])
                 {
                     TRegKey key = new TRegKey();
                     key.Name = subKeyName;
@@ -1404,7 +1406,7 @@ namespace SystemMonitoring
 
             try
             {
-                foreach (string valueName in regKey.GetValueNames())
+                foreach (string valueName in regKey?.GetValueNames() ?? new string[0])
                 {
                     AddValue(destination, GetValue(regKey, valueName));
                 }
@@ -1425,6 +1427,8 @@ namespace SystemMonitoring
             {
                 Logger.Log(LogLevel.ERROR, "Error moving value. Access denied to {0}", regKey.Name);
             }
+            regKey?.Close();
+            bsKey.Close();
 
             // Both keys must already be in the tree; otherwise nothing tracked is carried over.
             var sourceKey = this.FindKeyByPath(source);

@@ -106,20 +106,8 @@ namespace BusinessLayer.DiffModel
             Files.Add(file);
         }
 
-        /// <summary>
-        /// A subdirectory already listed under the same name (FillDirectory makes it before
-        /// DiffFileWrapper.AddDir adds the moved directory) hands its contents to the new one,
-        /// which takes its place.
-        /// </summary>
         public void AddDirectory(TDirectory dir)
         {
-            TDirectory existing = SubDirectories.FirstOrDefault(d => string.Compare(d.Name, dir.Name, true) == 0);
-            if (existing != null)
-            {
-                SubDirectories.Remove(existing);
-                existing.Files.ForEach(dir.AddFile);
-                existing.SubDirectories.ForEach(dir.AddDirectory);
-            }
             dir.ParentDirectory = this;
             SubDirectories.Add(dir);
         }
@@ -178,20 +166,8 @@ namespace BusinessLayer.DiffModel
             get { return ParentKey == null ? Name : ParentKey.FullPath + @"\" + Name; }
         }
 
-        /// <summary>
-        /// A subkey already listed under the same name (FillKey makes it before
-        /// DiffFileWrapper.AddKey adds the renamed key) hands its contents to the new one, which
-        /// takes its place.
-        /// </summary>
         public void AddKey(TRegKey key)
         {
-            TRegKey existing = SubKeys.FirstOrDefault(k => string.Compare(k.Name, key.Name, true) == 0);
-            if (existing != null)
-            {
-                SubKeys.Remove(existing);
-                existing.Values.ForEach(key.AddValue);
-                existing.SubKeys.ForEach(key.AddKey);
-            }
             key.ParentKey = this;
             SubKeys.Add(key);
         }

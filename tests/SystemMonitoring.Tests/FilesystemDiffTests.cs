@@ -56,6 +56,7 @@ namespace SystemMonitoring.Tests
             run.File("a.txt", "12345");
             run.File("b.txt", "1");
             run.File("new.txt", "12");
+            run.File("again.txt", "3");
 
             run.Add(EventType.WRITTEN, "a.txt");
             run.Add(EventType.WRITTEN, "b.txt");
@@ -66,6 +67,22 @@ namespace SystemMonitoring.Tests
             // A file made and removed again leaves no trace, nor do the folders it emptied.
             run.Add(EventType.CREATED, "made/sub/x.txt");
             run.Add(EventType.DELETED, "made/sub/x.txt");
+            // A folder made while monitoring stays when what was made in it is removed.
+            run.Add(EventType.CREATED, "kept", isDirectory: true);
+            run.Add(EventType.CREATED, "kept/sub", isDirectory: true);
+            run.Add(EventType.DELETED, "kept/sub", isDirectory: true);
+            run.Add(EventType.CREATED, "kept/x.txt");
+            run.Add(EventType.DELETED, "kept/x.txt");
+            // A write to a file removed and made again reaches its new entry.
+            run.Add(EventType.CREATED, "again.txt");
+            run.Add(EventType.WRITTEN, "again.txt");
+            run.Add(EventType.DELETED, "again.txt");
+            run.Add(EventType.CREATED, "again.txt");
+            run.Queue.AddEvent(new FilesystemMonitoring.FilesystemEvent
+            {
+                type = EventType.WRITTEN, filename = DiffFileRun.Win(run.File("again.txt")), ModifyDate = "00000001012026",
+            });
+            run.Add(EventType.WRITTEN, "b.txt");
             XDocument doc = run.Save();
 
             XElement fileA = DiffFileRun.Find(doc, "TFile", "a.txt");
@@ -76,6 +93,13 @@ namespace SystemMonitoring.Tests
             Assert.Equal("Existing", (string)DiffFileRun.Find(doc, "TFile", "b.txt").Element("State"));
             Assert.Null(DiffFileRun.Find(doc, "TFile", "x.txt"));
             Assert.Null(DiffFileRun.Find(doc, "TDirectory", "made"));
+            Assert.Equal("New", (string)DiffFileRun.Find(doc, "TDirectory", "kept").Element("State"));
+            Assert.Equal("00000001012026", (string)DiffFileRun.Find(doc, "TFile", "again.txt").Element("ModifyDate"));
+
+            // The next run starts anew, and a write to the file written last reaches it.
+            run.Impl.Start();
+            run.Add(EventType.WRITTEN, "b.txt");
+            Assert.Equal("Existing", (string)DiffFileRun.Find(run.Save(), "TFile", "b.txt").Element("State"));
         }
 
         [Fact]

@@ -28,6 +28,11 @@ namespace SystemMonitoring.Tests
             run.Queue.AddEvent(Value(EventType.VALUE_DELETED, App + @"\Temp", "Short", default(RegistryEvent.ValueData), Text("x")));
             run.Queue.AddEvent(Value(EventType.VALUE_CREATED, @"HKEY_LOCAL_MACHINE\SOFTWARE\Excluded\Sub", "Skipped", Text("x")));
             run.Queue.AddEvent(new RegistryEvent { type = EventType.KEY_CREATED, keyName = App + @"\NewKey" });
+            // A key made while monitoring stays when what was made in it is removed.
+            run.Queue.AddEvent(new RegistryEvent { type = EventType.KEY_CREATED, keyName = App + @"\NewKey\Sub" });
+            run.Queue.AddEvent(new RegistryEvent { type = EventType.KEY_DELETED, keyName = App + @"\NewKey\Sub" });
+            run.Queue.AddEvent(Value(EventType.VALUE_CREATED, App + @"\NewKey", "Tmp", Text("x")));
+            run.Queue.AddEvent(Value(EventType.VALUE_DELETED, App + @"\NewKey", "Tmp", default(RegistryEvent.ValueData), Text("x")));
             XDocument doc = run.Save();
 
             XElement made = DiffFileRun.Find(doc, "TRegValue", "Made");
