@@ -281,6 +281,9 @@ namespace SystemMonitoring.RegistryMonitoring
                     if (ValSize == 4)
                     {
                         uint tval = *((uint*)Val);
+                        // REG_DWORD_BIG_ENDIAN holds its most significant byte first.
+                        if ((byte)Type == (byte)EnumDataType.RegistryDataType.REG_DWORD_BIG_ENDIAN)
+                            tval = ((uint)Val[0] << 24) | ((uint)Val[1] << 16) | ((uint)Val[2] << 8) | Val[3];
                         vdata.data = tval.ToString();
                     }
                     else

@@ -88,7 +88,7 @@ namespace SystemMonitoring.Tests
         [Fact]
         public void AMultiStringValueIsReadFromTheDriverRecord()
         {
-            byte[] value = Encoding.Unicode.GetBytes("a[1]\0b\0c\0\0");
+            byte[] value = Encoding.Unicode.GetBytes("a[1]\0b]\0c\0\0");
             IntPtr buffer = Marshal.AllocHGlobal(128);
             try
             {
@@ -105,7 +105,7 @@ namespace SystemMonitoring.Tests
                 Assert.True(ev.GetFromData(buffer, ref offset));
                 Assert.Equal(128u, offset);
                 Assert.StartsWith("a[", ev.valueData.data);
-                Assert.EndsWith("1[\\]][~]b[~]c", ev.valueData.data);
+                Assert.EndsWith("1[\\]][~]b[\\]][~]c", ev.valueData.data);
             }
             finally
             {
