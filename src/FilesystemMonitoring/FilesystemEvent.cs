@@ -138,9 +138,10 @@ namespace SystemMonitoring.FilesystemMonitoring
 
             foreach (DeviceMapping mapping in _deviceList)
             {
-                // Only a prefix is compared, so one device name that is a prefix of another could
-                // match first.
-                if (path.StartsWith(mapping.device, StringComparison.OrdinalIgnoreCase))
+                // The device name must end where a path segment ends, so \Device\HarddiskVolume1
+                // does not take \Device\HarddiskVolume10\x.
+                if (path.StartsWith(mapping.device, StringComparison.OrdinalIgnoreCase) &&
+                    (path.Length == mapping.device.Length || path[mapping.device.Length] == '\\'))
                 {
                     path = mapping.logicalVolume + path.Substring(mapping.device.Length);
                     return true;

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Xml.Linq;
 using Xunit;
@@ -163,6 +165,38 @@ namespace SystemMonitoring.Tests
             Assert.Equal(0x1200a9, (int)oldFile.Descendants("Rights").Single());
             Assert.Equal(0x1f01ff, (int)newFile.Descendants("Rights").Single());
             Assert.Equal("S-1-1-0", (string)newFile.Descendants("Sid").Single());
+        }
+
+        /// <summary>
+        /// Records as the driver sends them; the stand-in names "/" \Device\HarddiskVolume1.
+        /// </summary>
+        [Fact]
+        public void ADriverRecordIsMappedToTheDriveOfItsOwnVolume()
+        {
+            FilesystemMonitoring.FilesystemEvent.UpdateDevices();
+            Assert.Equal(@"/\tmp\x.txt", FromRecord(@"\Device\HarddiskVolume1\tmp\x.txt").filename);
+            Assert.Null(FromRecord(@"\Device\HarddiskVolume10\x.txt"));
+        }
+
+        static FilesystemMonitoring.FilesystemEvent FromRecord(string fileName)
+        {
+            byte[] name = System.Text.Encoding.Unicode.GetBytes(fileName);
+            byte[] record = new byte[64 + name.Length];
+            BitConverter.GetBytes((uint)record.Length).CopyTo(record, 0);     // length
+            BitConverter.GetBytes((uint)name.Length).CopyTo(record, 8);       // fileNameLength
+            name.CopyTo(record, 64);
+            IntPtr buffer = Marshal.AllocHGlobal(record.Length);
+            try
+            {
+                Marshal.Copy(record, 0, buffer, record.Length);
+                var ev = new FilesystemMonitoring.FilesystemEvent();
+                uint offset = 0;
+                return ev.GetFromData(buffer, ref offset) ? ev : null;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
         }
 
         static FilesystemMonitoring.FilesystemEvent SecuritySet(DiffFileRun run, string relative, string oldDacl, string newDacl)
