@@ -715,6 +715,10 @@ namespace SystemMonitoring
                 // dir.State is what gets copied.
                 this.CopyProperties(dir, existingDir);
 
+                // a directory moved in place of one already in the tree is filled as well
+                if (filesPath != null)
+                    FillDirectory(filesPath, existingDir.FullPath);
+
                 return existingDir;
             }
 
@@ -1006,6 +1010,10 @@ namespace SystemMonitoring
                 }
 
                 this.CopyProperties(key, existingKey);
+
+                // a key renamed in place of one already in the tree is filled as well
+                if (valuesPath != null)
+                    FillKey(valuesPath, existingKey.FullPath);
 
                 return existingKey;
             }

@@ -111,9 +111,13 @@ namespace SystemMonitoring.Tests
             run.File("b.txt", "abc");
             run.File("newdir/f1.txt", "1");
             run.File("newdir/sub/f2.txt", "22");
+            run.File("replaced/r.txt", "333");
 
             run.Add(EventType.MOVED, "a.txt", newRelative: "b.txt");
             run.Add(EventType.MOVED, "olddir", isDirectory: true, newRelative: "newdir");
+            // A folder moved in place of one removed before brings its contents as well.
+            run.Add(EventType.DELETED, "replaced", isDirectory: true);
+            run.Add(EventType.MOVED, "staging", isDirectory: true, newRelative: "replaced");
             XDocument doc = run.Save();
 
             Assert.Equal("Deleted", (string)DiffFileRun.Find(doc, "TFile", "a.txt").Element("State"));
@@ -125,6 +129,8 @@ namespace SystemMonitoring.Tests
             Assert.Equal("New", (string)DiffFileRun.Find(doc, "TFile", "f1.txt").Element("State"));
             Assert.Equal(2, (long)DiffFileRun.Find(doc, "TFile", "f2.txt").Element("Size"));
             Assert.Contains(newDir.Descendants("TDirectory"), d => (string)d.Element("Name") == "sub");
+            Assert.Equal("New", (string)DiffFileRun.Find(doc, "TDirectory", "replaced").Element("State"));
+            Assert.Equal(3, (long)DiffFileRun.Find(doc, "TFile", "r.txt").Element("Size"));
         }
 
         /// <summary>

@@ -64,6 +64,10 @@ namespace SystemMonitoring.Tests
             {
                 key.SetValue("Kept", "value");
             }
+            using (RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(tests + @"\Replaced"))
+            {
+                key.SetValue("Brought", "1");
+            }
 
             var run = new DiffFileRun("registry_rename");
             run.Queue.AddEvent(new RegistryEvent
@@ -72,6 +76,14 @@ namespace SystemMonitoring.Tests
                 keyName = @"HKEY_CURRENT_USER\" + tests + @"\Original",
                 newKeyName = "Renamed",
             });
+            // A key renamed in place of one removed before brings its values as well.
+            run.Queue.AddEvent(new RegistryEvent { type = EventType.KEY_DELETED, keyName = @"HKEY_CURRENT_USER\" + tests + @"\Replaced" });
+            run.Queue.AddEvent(new RegistryEvent
+            {
+                type = EventType.KEY_RENAMED,
+                keyName = @"HKEY_CURRENT_USER\" + tests + @"\Staging",
+                newKeyName = "Replaced",
+            });
             XDocument doc = run.Save();
 
             Assert.Equal("Deleted", (string)DiffFileRun.Find(doc, "TRegKey", "Original").Element("State"));
@@ -79,6 +91,7 @@ namespace SystemMonitoring.Tests
             XElement kept = DiffFileRun.Find(doc, "TRegValue", "Kept");
             Assert.Equal("value", (string)kept.Element("XmlValue"));
             Assert.Equal("New", (string)kept.Element("State"));
+            Assert.Equal("1", (string)DiffFileRun.Find(doc, "TRegValue", "Brought").Element("XmlValue"));
         }
 
         /// <summary>
