@@ -168,7 +168,8 @@ namespace SystemMonitoring.RegistryMonitoring
 
             byte* data = &raw->data;
             keyName = ReadString(ref data, raw->keyNameLength);
-            valueName = ReadString(ref data, raw->valueNameLength);
+            // A key's default value has the empty name.
+            valueName = ReadString(ref data, raw->valueNameLength) ?? "";
             newKeyName = ReadString(ref data, raw->newKeyNameLength);
             if (raw->valueDataLength != 0)
             {

@@ -95,8 +95,8 @@ namespace SystemMonitoring.Tests
         }
 
         /// <summary>
-        /// A REG_MULTI_SZ read from a driver record: its strings joined by [~], and none skipped
-        /// after a string that holds brackets.
+        /// A key's default REG_MULTI_SZ value read from a driver record: its name empty, its strings
+        /// joined by [~], and none skipped after a string that holds brackets.
         /// </summary>
         [Fact]
         public void AMultiStringValueIsReadFromTheDriverRecord()
@@ -117,6 +117,7 @@ namespace SystemMonitoring.Tests
                 uint offset = 0;
                 Assert.True(ev.GetFromData(buffer, ref offset));
                 Assert.Equal(128u, offset);
+                Assert.Equal("", ev.valueName);
                 Assert.StartsWith("a[", ev.valueData.data);
                 Assert.EndsWith("1[\\]][~]b[\\]][~]c", ev.valueData.data);
             }
