@@ -34,7 +34,7 @@ namespace SystemMonitoring.FilesystemMonitoring
         /// Must match the key that SCM creates for _serviceName, because the filter parameters are
         /// added beside that key.
         /// </summary>
-        const string _regKetyPath = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\services\msigfsm\";
+        const string _regKeyPath = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\services\msigfsm\";
         const int _serviceTag = 4;
         const string _serviceGroup = "FSFilter Activity Monitor";
         /// <summary>
@@ -107,13 +107,13 @@ namespace SystemMonitoring.FilesystemMonitoring
 
             try
             {
-                Registry.SetValue(_regKetyPath, "Tag", _serviceTag, RegistryValueKind.DWord);
-                Registry.SetValue(_regKetyPath, "Group", _serviceGroup, RegistryValueKind.String);
-                Registry.SetValue(_regKetyPath, "DependOnService", _serviceDependOnService.Split('\n'), RegistryValueKind.MultiString);
+                Registry.SetValue(_regKeyPath, "Tag", _serviceTag, RegistryValueKind.DWord);
+                Registry.SetValue(_regKeyPath, "Group", _serviceGroup, RegistryValueKind.String);
+                Registry.SetValue(_regKeyPath, "DependOnService", _serviceDependOnService.Split('\n'), RegistryValueKind.MultiString);
 
-                Registry.SetValue(_regKetyPath + "\\Instances\\", "DefaultInstance", _serviceInstanceName, RegistryValueKind.String);
-                Registry.SetValue(_regKetyPath + "\\Instances\\" + _serviceInstanceName, "Altitude", _serviceInstanceAltitude, RegistryValueKind.String);
-                Registry.SetValue(_regKetyPath + "\\Instances\\" + _serviceInstanceName, "Flags", _serviceInstanceFlags, RegistryValueKind.DWord);
+                Registry.SetValue(_regKeyPath + "\\Instances\\", "DefaultInstance", _serviceInstanceName, RegistryValueKind.String);
+                Registry.SetValue(_regKeyPath + "\\Instances\\" + _serviceInstanceName, "Altitude", _serviceInstanceAltitude, RegistryValueKind.String);
+                Registry.SetValue(_regKeyPath + "\\Instances\\" + _serviceInstanceName, "Flags", _serviceInstanceFlags, RegistryValueKind.DWord);
                 // Driver Parameters
                 StringBuilder sb = new StringBuilder(250);
                 // The first two characters are taken as the drive, such as C:, and the driver gets
@@ -122,7 +122,7 @@ namespace SystemMonitoring.FilesystemMonitoring
                 //Get the logical volume assigned to the device
                 NativeMethods.QueryDosDevice(drive, sb, 250);
                 // Change name for devise
-                string Path = sb.ToString() + IniFilesPath.Substring(2);
+                string devicePath = sb.ToString() + IniFilesPath.Substring(2);
                 // Extensions
                 string exts = String.Join(";", IniFilesExts.ToArray());
 
@@ -130,9 +130,9 @@ namespace SystemMonitoring.FilesystemMonitoring
                 if (Directory.Exists(IniFilesPath)) { Directory.Delete(IniFilesPath, true); }
                 Directory.CreateDirectory(IniFilesPath);
                 // Write drivers parameters
-                Registry.SetValue(_regKetyPath, "MaxIniFileSize", MaxIniFileSize, RegistryValueKind.DWord);
-                Registry.SetValue(_regKetyPath, "IniFilesDir", Path, RegistryValueKind.String);
-                Registry.SetValue(_regKetyPath, "IniFilesExt", exts, RegistryValueKind.String);
+                Registry.SetValue(_regKeyPath, "MaxIniFileSize", MaxIniFileSize, RegistryValueKind.DWord);
+                Registry.SetValue(_regKeyPath, "IniFilesDir", devicePath, RegistryValueKind.String);
+                Registry.SetValue(_regKeyPath, "IniFilesExt", exts, RegistryValueKind.String);
             }
             catch (Exception ex)
             {
