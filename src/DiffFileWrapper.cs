@@ -1222,77 +1222,76 @@ namespace SystemMonitoring
         /// Reads one live registry value into a TRegValue marked New. On any read error the error
         /// is logged and the value is returned with only name, ID and state set.
         /// </summary>
-        private TRegValue GetValue(RegistryKey bskey, string valueName)
+        private TRegValue GetValue(RegistryKey regKey, string valueName)
         {
             TRegValue regVal = new TRegValue();
             regVal.Name = valueName;
             regVal.ID = valueName.ToLower();
             regVal.State = State.New;
-            TRegValue parent = regVal;
 
-            string v1 = string.Empty;
+            string text = string.Empty;
             var isEncoded = false;
             try
             {
-                var typeName = bskey.GetValueKind(valueName);
-                switch (typeName)
+                var valueKind = regKey.GetValueKind(valueName);
+                switch (valueKind)
                 {
                     case RegistryValueKind.Binary:
-                        parent.RegType = EnumDataType.RegistryDataType.REG_BINARY;
-                        parent.Checksum = CreateCheckSum(((byte[])bskey.GetValue(valueName)));
+                        regVal.RegType = EnumDataType.RegistryDataType.REG_BINARY;
+                        regVal.Checksum = CreateCheckSum(((byte[])regKey.GetValue(valueName)));
                         break;
 
                     case RegistryValueKind.DWord:
-                        parent.RegType = EnumDataType.RegistryDataType.REG_DWORD;
-                        v1 = bskey.GetValue(valueName) + "";
+                        regVal.RegType = EnumDataType.RegistryDataType.REG_DWORD;
+                        text = regKey.GetValue(valueName) + "";
                         break;
 
                     case RegistryValueKind.QWord:
-                        parent.RegType = EnumDataType.RegistryDataType.REG_QWORD;
-                        v1 = bskey.GetValue(valueName) + "";
+                        regVal.RegType = EnumDataType.RegistryDataType.REG_QWORD;
+                        text = regKey.GetValue(valueName) + "";
                         break;
 
                     case RegistryValueKind.ExpandString:
-                        parent.RegType = EnumDataType.RegistryDataType.REG_EXPAND_SZ;
-                        v1 = (string)bskey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                        regVal.RegType = EnumDataType.RegistryDataType.REG_EXPAND_SZ;
+                        text = (string)regKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 
                         // Strings longer than SnapshotConfiguration.MaxRegStringVal are stored as
                         // a checksum of their UTF-16 bytes instead of the text.
-                        if (v1.Length > SnapshotConfiguration.MaxRegStringVal)
+                        if (text.Length > SnapshotConfiguration.MaxRegStringVal)
                         {
-                            parent.Checksum = CreateCheckSum(System.Text.Encoding.Unicode.GetBytes(v1));
-                            v1 = string.Empty;
+                            regVal.Checksum = CreateCheckSum(System.Text.Encoding.Unicode.GetBytes(text));
+                            text = string.Empty;
                         }
                         else
                         {
-                            v1 = FormatByStringPattern(v1, out isEncoded);
+                            text = FormatByStringPattern(text, out isEncoded);
                         }
                         break;
 
                     case RegistryValueKind.MultiString:
-                        parent.RegType = EnumDataType.RegistryDataType.REG_MULTI_SZ;
-                        string[] bstrn = (String[])bskey.GetValue(valueName);
+                        regVal.RegType = EnumDataType.RegistryDataType.REG_MULTI_SZ;
+                        string[] strings = (String[])regKey.GetValue(valueName);
 
                         // The parts are joined with "[~]"; brackets inside a part are wrapped
                         // first so they can be told apart from the separator.
-                        for (var i = 0; i < bstrn.Length; i++)
+                        for (var i = 0; i < strings.Length; i++)
                         {
-                            var strVal = bstrn[i].Replace("[", "[\\[]").Replace("]", "[\\]]");
+                            var strVal = strings[i].Replace("[", "[\\[]").Replace("]", "[\\]]");
                             if (i != 0)
                             {
-                                v1 += "[~]";
+                                text += "[~]";
                             }
-                            v1 += strVal;
+                            text += strVal;
                         }
 
-                        if (v1.Length > SnapshotConfiguration.MaxRegStringVal)
+                        if (text.Length > SnapshotConfiguration.MaxRegStringVal)
                         {
-                            parent.Checksum = CreateCheckSum(System.Text.Encoding.Unicode.GetBytes(v1));
-                            v1 = string.Empty;
+                            regVal.Checksum = CreateCheckSum(System.Text.Encoding.Unicode.GetBytes(text));
+                            text = string.Empty;
                         }
                         else
                         {
-                            v1 = FormatByStringPattern(v1, out isEncoded);
+                            text = FormatByStringPattern(text, out isEncoded);
                         }
                         break;
 
@@ -1300,26 +1299,26 @@ namespace SystemMonitoring
                     // as a checksum with the raw type code.
                     case RegistryValueKind.Unknown:
 
-                        var bskey_name = bskey.Name.Substring(bskey.Name.IndexOf('\\') + 1);
-                        var predefBskeyStr = bskey.Name.Substring(0, bskey.Name.IndexOf('\\'));
-                        var UIntPtrHKey = new UIntPtr(0x80000002);
+                        var subKeyPath = regKey.Name.Substring(regKey.Name.IndexOf('\\') + 1);
+                        var hiveName = regKey.Name.Substring(0, regKey.Name.IndexOf('\\'));
+                        var hiveHandle = new UIntPtr(0x80000002);
                         // Only these three hives are handled; any other falls back to the handle
                         // set above.
-                        switch (predefBskeyStr.ToUpper())
+                        switch (hiveName.ToUpper())
                         {
                             case "HKEY_LOCAL_MACHINE":
-                                UIntPtrHKey = new UIntPtr(0x80000002);
+                                hiveHandle = new UIntPtr(0x80000002);
                                 break;
                             case "HKEY_CURRENT_USER":
-                                UIntPtrHKey = new UIntPtr(0x80000001);
+                                hiveHandle = new UIntPtr(0x80000001);
                                 break;
                             case "HKEY_USERS":
-                                UIntPtrHKey = new UIntPtr(0x80000003);
+                                hiveHandle = new UIntPtr(0x80000003);
                                 break;
 
                         }
                         UIntPtr keyHandle;
-                        int result = Win32Api.RegOpenKeyEx(UIntPtrHKey, bskey_name, 0, 1, out keyHandle);
+                        int result = Win32Api.RegOpenKeyEx(hiveHandle, subKeyPath, 0, 1, out keyHandle);
                         if (result == 0)
                         {
                             uint lpType;
@@ -1333,31 +1332,31 @@ namespace SystemMonitoring
                                 // Trims the buffer to the length actually returned so unused bytes
                                 // do not enter the checksum.
                                 Array.Resize<byte>(ref bytesVal, (int)lpcbData);
-                                parent.Checksum = CreateCheckSum(bytesVal);
-                                parent.RegType = (EnumDataType.RegistryDataType)(byte)lpType;
+                                regVal.Checksum = CreateCheckSum(bytesVal);
+                                regVal.RegType = (EnumDataType.RegistryDataType)(byte)lpType;
                             }
                             Win32Api.RegCloseKey(keyHandle);
                         }
                         break;
 
                     default:
-                        parent.RegType = EnumDataType.RegistryDataType.REG_SZ;
-                        v1 = (string)bskey.GetValue(valueName);
+                        regVal.RegType = EnumDataType.RegistryDataType.REG_SZ;
+                        text = (string)regKey.GetValue(valueName);
 
-                        if (v1.Length > SnapshotConfiguration.MaxRegStringVal)
+                        if (text.Length > SnapshotConfiguration.MaxRegStringVal)
                         {
-                            parent.Checksum = CreateCheckSum(System.Text.Encoding.Unicode.GetBytes(v1));
-                            v1 = string.Empty;
+                            regVal.Checksum = CreateCheckSum(System.Text.Encoding.Unicode.GetBytes(text));
+                            text = string.Empty;
                         }
                         else
                         {
-                            v1 = FormatByStringPattern(v1, out isEncoded);
+                            text = FormatByStringPattern(text, out isEncoded);
                         }
                         break;
                 }
                 // An empty string is not stored, so an empty value and a checksummed one both have
                 // no XmlValue.
-                if (!string.IsNullOrEmpty(v1)) regVal.XmlValue = v1;
+                if (!string.IsNullOrEmpty(text)) regVal.XmlValue = text;
                 if (isEncoded)
                     regVal.IsEncoded = true;
 
