@@ -142,8 +142,7 @@ namespace SystemMonitoring
         {
             try
             {
-                var val = (element != null) && !string.IsNullOrEmpty(element.Value) ? (T)Enum.Parse(typeof(T), element.Value, true) : defaultValue;
-                return val;
+                return (element != null) && !string.IsNullOrEmpty(element.Value) ? (T)Enum.Parse(typeof(T), element.Value, true) : defaultValue;
             }
             catch (ArgumentException)
             {
@@ -162,8 +161,7 @@ namespace SystemMonitoring
             {
                 // Anything that does not parse as a uint, including negative or overflowing
                 // values, yields the default.
-                var val = (element != null) && !string.IsNullOrEmpty(element.Value) ? uint.Parse(element.Value) : defaultValue;
-                return val;
+                return (element != null) && !string.IsNullOrEmpty(element.Value) ? uint.Parse(element.Value) : defaultValue;
             }
             catch (Exception)
             {

@@ -339,14 +339,11 @@ namespace SystemMonitoring
         /// </summary>
         private FileType GetFileType(string fileName)
         {
-            FileType res = FileType.UNKNOWN;
-
             foreach (string ext in IniFilesExts)
             {
                 if (fileName.EndsWith(ext, true, System.Threading.Thread.CurrentThread.CurrentCulture))
                 {
-                    res = FileType.INI;
-                    return res;
+                    return FileType.INI;
                 }
             }
 
@@ -354,11 +351,10 @@ namespace SystemMonitoring
             // shortcut.
             if (fileName.EndsWith("lnk", true, System.Threading.Thread.CurrentThread.CurrentCulture))
             {
-                res = FileType.LNK;
-                return res;
+                return FileType.LNK;
             }
 
-            return res;
+            return FileType.UNKNOWN;
         }
 
         /// <summary>
@@ -379,8 +375,7 @@ namespace SystemMonitoring
             {
                 try
                 {
-                    var fsEvent = new ZlpFileInfo(ev.filename);
-                    ev.Size = fsEvent.Length;
+                    ev.Size = new ZlpFileInfo(ev.filename).Length;
                 }
                 catch (Exception ex)
                 {
@@ -433,8 +428,7 @@ namespace SystemMonitoring
                         long size;
                         try
                         {
-                            var fsSize = new ZlpFileInfo(ev.newfilename);
-                            size = fsSize.Length;
+                            size = new ZlpFileInfo(ev.newfilename).Length;
                         }
                         catch (Exception ex)
                         {
@@ -748,21 +742,21 @@ namespace SystemMonitoring
         }
 
         /// <summary>
-        /// Converts a registry value event into a TRegValue. Type codes above 11 are skipped
-        /// because they have no member in the data type enumeration used by the cast.
+        /// Converts a registry value event into a TRegValue. Type codes above REG_QWORD (11) are
+        /// skipped because they have no member in the data type enumeration used by the cast.
         /// </summary>
         private void PreAddValue(RegistryEvent ev)
         {
             if (Configuration.IsRegistryExcluded(ev.keyName))
                 return;
 
-            if (ev.valueData.type > 11)
+            if (ev.valueData.type > (uint)EnumDataType.RegistryDataType.REG_QWORD)
                 return;
 
             TRegValue value = new TRegValue();
             value.Name = ev.valueName;
             value.ID = value.Name.ToLower();
-            value.RegType = (EnumDataType.RegistryDataType)(int)ev.valueData.type;
+            value.RegType = (EnumDataType.RegistryDataType)ev.valueData.type;
             // Large values arrive as a checksum only; otherwise the data is stored as text,
             // possibly encoded.
             if (ev.valueData.isChecksum)
@@ -780,7 +774,7 @@ namespace SystemMonitoring
             {
                 if (ev.type != RegistryEvent.EventType.VALUE_DELETED)
                 {
-                    value.OldRegType = (EnumDataType.RegistryDataType)(int)ev.originData.type;
+                    value.OldRegType = (EnumDataType.RegistryDataType)ev.originData.type;
                     if (ev.originData.isChecksum)
                     {
                         value.OldChecksum = ev.originData.checksum.ToString("X");
@@ -795,7 +789,7 @@ namespace SystemMonitoring
                 {
                     // A deleted value has no current data, so its last known data is stored as the
                     // main data of the deleted entry.
-                    value.RegType = (EnumDataType.RegistryDataType)(int)ev.originData.type;
+                    value.RegType = (EnumDataType.RegistryDataType)ev.originData.type;
                     if (ev.originData.isChecksum)
                     {
                         value.Checksum = ev.originData.checksum.ToString("X");
@@ -1532,7 +1526,6 @@ namespace SystemMonitoring
             };
 
             var type = destination.GetType().Name;
-            var properties2 = destination.GetType().GetProperties();
             foreach (System.ComponentModel.PropertyDescriptor prop in System.ComponentModel.TypeDescriptor.GetProperties(destination))
             {
                 if (properties[type].IndexOf(prop.Name) > -1)
